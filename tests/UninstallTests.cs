@@ -16,13 +16,17 @@ namespace ExpertBetaUninstaller.Tests {
         private const string Uninstall = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\";
 
         // Mono reads MONO_REGISTRY_PATH once a process: keys are written here, then moved to each run's folder.
-        private static readonly string Store = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+        private static readonly string Store = NewFolder();
 
         static UninstallTests() {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Store);
         }
 
-        private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+        private readonly string _folder = NewFolder();
+
+        private static string NewFolder() {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+        }
 
         private string Bundle => Path.Combine(_folder, "beta-bundle.exe");
 
