@@ -24,7 +24,7 @@ namespace ExpertBetaUninstaller {
 
                 foreach (string subKeyName in uninstallKey.GetSubKeyNames()) {
                     try {
-                        RegistryKey key = uninstallKey.OpenSubKey(subKeyName);
+                        using RegistryKey key = uninstallKey.OpenSubKey(subKeyName);
                         if (key == null) {
                             continue;
                         }
@@ -43,21 +43,24 @@ namespace ExpertBetaUninstaller {
                                 var suiteBundleRegistryAccessRule = new System.Security.AccessControl.RegistrySecurity();
                                 RegistryKey suiteRegistry = localMachine32.OpenSubKey("SOFTWARE\\ZenteLor\\ZenteLorExpert", true);
                                 if (suiteRegistry == null) {
-                                    // CreateSubKey's result is not kept; the key is reopened
+                                    // CreateSubKey's result is closed at once; the key is reopened
                                     // writable so SetValue can follow.
-                                    localMachine32.CreateSubKey("SOFTWARE\\ZenteLor\\ZenteLorExpert");
+                                    localMachine32.CreateSubKey("SOFTWARE\\ZenteLor\\ZenteLorExpert").Close();
                                     suiteRegistry = localMachine32.OpenSubKey("SOFTWARE\\ZenteLor\\ZenteLorExpert", true);
                                 }
 
-                                if (suiteRegistry.GetValue("InstallLanguage", null) == null || suiteRegistry.GetValue("InstallLanguage", null).ToString() != "english") {
-                                    suiteRegistry.SetValue("InstallLanguage", "english");
+                                using (suiteRegistry) {
+                                    if (suiteRegistry.GetValue("InstallLanguage", null) == null || suiteRegistry.GetValue("InstallLanguage", null).ToString() != "english") {
+                                        suiteRegistry.SetValue("InstallLanguage", "english");
+                                    }
                                 }
 
                                 string dllDir = GetAssemblyDirectory();
                                 Process.Start(Path.Combine(dllDir, "ZenteLor Suite Setup.exe"), outputPath);
                                 Process.Start(Path.Combine(dllDir, "ZenteLor Suite Setup.exe"), outputPath);
                                 // Blocks until the old beta bundle's uninstall has finished.
-                                Process.Start(uninstallKey.OpenSubKey(subKeyName).GetValue("BundleCachePath").ToString(), "/uninstall").WaitForExit();
+                                using Process bundle = Process.Start(key.GetValue("BundleCachePath").ToString(), "/uninstall");
+                                bundle.WaitForExit();
                             }
                         }
                     } catch (Exception) {
